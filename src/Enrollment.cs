@@ -123,7 +123,7 @@ namespace CertLib
             X509Certificate2 signerCert = FindCert.FindCertByEKU(signerEKUs, target, FindCert.CertificateLocation.Local, signerIsSmartCard, !signerIsSmartCard, out state);
             if (state == FindCert.CertificateState.NotFound)
             {
-                error = string.Format("Could not find a signer certificate of type {0}.", signerEKUs);
+                error = string.Format("Could not find a signer certificate of type {0}.", string.Join(", ", signerEKUs));
                 return false;
             }
 
