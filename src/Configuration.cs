@@ -553,6 +553,8 @@ namespace CertLib
         {
             ReadPolicy();
             var watchThread = new Thread(WatchKey);
+            watchThread.IsBackground = true;
+            watchThread.Start();
         }
 
         public static int PlatformRoleMobile = 2;

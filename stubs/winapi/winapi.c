@@ -1,9 +1,15 @@
 /* Stand-in for the Windows DLLs that CertLib's Configuration.cs calls (PowrProf.dll, advapi32.dll,
    kernel32.dll); CertLib.dll.config maps them here for Mono. */
+#include <ctype.h>
 #include <dirent.h>
+#include <pthread.h>
+#include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/inotify.h>
+#include <sys/stat.h>
+#include <unistd.h>
 
 /* PowrProf.dll: 2 (PlatformRoleMobile) where a power supply is a battery, else 1 (desktop).
    POWER_SUPPLY_DIR, where set, names the folder to look in instead of /sys/class/power_supply. */
@@ -27,4 +33,107 @@ int PowerDeterminePlatformRole(void)
     }
     closedir(supplies);
     return role;
+}
+
+/* kernel32.dll: auto-reset events */
+typedef struct
+{
+    pthread_mutex_t lock;
+    pthread_cond_t cond;
+    int set;
+} event_t;
+
+void *CreateEvent(void *attributes, int manualReset, int initialState, const char *name)
+{
+    event_t *event = calloc(1, sizeof *event);
+    pthread_mutex_init(&event->lock, NULL);
+    pthread_cond_init(&event->cond, NULL);
+    event->set = initialState;
+    return event;
+}
+
+int WaitForSingleObject(event_t *event, int timeOut)
+{
+    pthread_mutex_lock(&event->lock);
+    while (!event->set)
+        pthread_cond_wait(&event->cond, &event->lock);
+    event->set = 0;
+    pthread_mutex_unlock(&event->lock);
+    return 0;
+}
+
+void *CloseHandle(event_t *event)
+{
+    pthread_cond_destroy(&event->cond);
+    pthread_mutex_destroy(&event->lock);
+    free(event);
+    return (void *)1;
+}
+
+/* advapi32.dll, over Mono's registry: a key is a folder, its values in values.xml there.
+   A handle is the key's folder. */
+long RegOpenKey(void *key, const char *subKey, char **result)
+{
+    const char *root = getenv("MONO_REGISTRY_PATH");
+    char path[4096];
+    struct stat st;
+    size_t n = snprintf(path, sizeof path, "%s/LocalMachine/", root ? root : "/etc/mono/registry");
+    *result = NULL;
+    if ((int32_t)(intptr_t)key != (int32_t)0x80000002)
+        return 2;
+    for (; *subKey && n < sizeof path - 1; subKey++)
+        path[n++] = *subKey == '\\' ? '/' : tolower((unsigned char)*subKey);
+    path[n] = 0;
+    if (stat(path, &st) != 0 || !S_ISDIR(st.st_mode))
+        return 2;
+    *result = strdup(path);
+    return 0;
+}
+
+int RegCloseKey(char *key)
+{
+    free(key);
+    return 0;
+}
+
+struct watch
+{
+    int fd;
+    event_t *event;
+};
+
+static void *WatchValues(void *arg)
+{
+    struct watch *watch = arg;
+    char buffer[sizeof(struct inotify_event) + 4096];
+    /* the first value written sets the event; a key deleted (its watch ignored) never does */
+    if (read(watch->fd, buffer, sizeof buffer) > 0 && !(((struct inotify_event *)buffer)->mask & IN_IGNORED)) {
+        pthread_mutex_lock(&watch->event->lock);
+        watch->event->set = 1;
+        pthread_cond_signal(&watch->event->cond);
+        pthread_mutex_unlock(&watch->event->lock);
+    }
+    close(watch->fd);
+    free(watch);
+    return NULL;
+}
+
+/* One-shot and always asynchronous: returns at once, and sets the event at the next change of a value. */
+long RegNotifyChangeKeyValue(char *key, int watchSubTree, int notifyFilter, event_t *event, int async)
+{
+    pthread_t thread;
+    struct watch *watch;
+    int fd;
+    if (key == NULL || (fd = inotify_init1(IN_CLOEXEC)) < 0)
+        return 6;
+    if (inotify_add_watch(fd, key, IN_CLOSE_WRITE | IN_MOVED_TO) < 0) {
+        close(fd);
+        return 6;
+    }
+    watch = malloc(sizeof *watch);
+    watch->fd = fd;
+    watch->event = event;
+    pthread_create(&thread, NULL, WatchValues, watch);
+    pthread_detach(thread);
+    return 0;
 }
