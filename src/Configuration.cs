@@ -492,12 +492,10 @@ namespace CertLib
             userCertificateTPMTemplate = key.GetValue(DA_REGISTRY_USER_TEMPLATE, DA_DEFAULT_USER_TEMPLATE_NAME).ToString();
             machineCertificateTPMTemplate = key.GetValue(DA_REGISTRY_MACHINE_TEMPLATE, DA_DEFAULT_MACHINE_TEMPLATE_NAME).ToString();
             
-            defaultValue[0] = DA_DEFAULT_USER_TEMPLATE_EKU;
-            defaultValue[1] = String.Empty;
+            defaultValue = new string[] { DA_DEFAULT_USER_TEMPLATE_EKU, String.Empty };
             userCertificateTPMTemplateEKU = (string[]) key.GetValue(DA_REGISTRY_USER_TEMPLATE_EKU, defaultValue);
             
-            defaultValue[0] = DA_DEFAULT_MACHINE_TEMPLATE_EKU;
-            defaultValue[1] = String.Empty;
+            defaultValue = new string[] { DA_DEFAULT_MACHINE_TEMPLATE_EKU, String.Empty };
             machineCertificateTPMTemplateEKU = (string[])key.GetValue(DA_REGISTRY_MACHINE_TEMPLATE_EKU, defaultValue);
             
             userCertificateTPMTemplateOID = key.GetValue(DA_REGISTRY_USER_TEMPLATE_OID, DA_DEFAULT_USER_TEMPLATE_OID).ToString();
