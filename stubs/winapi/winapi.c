@@ -2,11 +2,13 @@
    kernel32.dll); CertLib.dll.config maps them here for Mono. */
 #include <ctype.h>
 #include <dirent.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/eventfd.h>
 #include <sys/inotify.h>
 #include <sys/stat.h>
 #include <unistd.h>
@@ -35,39 +37,25 @@ int PowerDeterminePlatformRole(void)
     return role;
 }
 
-/* kernel32.dll: auto-reset events */
-typedef struct
-{
-    pthread_mutex_t lock;
-    pthread_cond_t cond;
-    int set;
-} event_t;
-
+/* kernel32.dll: an event is an eventfd, reset by the wait that it ends. The wait is a poll, which a signal
+   interrupts, so that Mono can end a background thread waiting here when the program ends. */
 void *CreateEvent(void *attributes, int manualReset, int initialState, const char *name)
 {
-    event_t *event = calloc(1, sizeof *event);
-    pthread_mutex_init(&event->lock, NULL);
-    pthread_cond_init(&event->cond, NULL);
-    event->set = initialState;
-    return event;
+    return (void *)(intptr_t)eventfd(initialState, EFD_CLOEXEC);
 }
 
-int WaitForSingleObject(event_t *event, int timeOut)
+int WaitForSingleObject(void *event, int timeOut)
 {
-    pthread_mutex_lock(&event->lock);
-    while (!event->set)
-        pthread_cond_wait(&event->cond, &event->lock);
-    event->set = 0;
-    pthread_mutex_unlock(&event->lock);
-    return 0;
+    struct pollfd wait = { (int)(intptr_t)event, POLLIN, 0 };
+    uint64_t count;
+    if (poll(&wait, 1, timeOut) <= 0)
+        return -1;
+    return read(wait.fd, &count, sizeof count) == sizeof count ? 0 : -1;
 }
 
-void *CloseHandle(event_t *event)
+void *CloseHandle(void *event)
 {
-    pthread_cond_destroy(&event->cond);
-    pthread_mutex_destroy(&event->lock);
-    free(event);
-    return (void *)1;
+    return (void *)(intptr_t)(close((int)(intptr_t)event) == 0);
 }
 
 /* advapi32.dll, over Mono's registry: a key is a folder, its values in values.xml there.
@@ -99,27 +87,25 @@ int RegCloseKey(char *key)
 struct watch
 {
     int fd;
-    event_t *event;
+    int event;
 };
 
 static void *WatchValues(void *arg)
 {
     struct watch *watch = arg;
     char buffer[sizeof(struct inotify_event) + 4096];
+    uint64_t one = 1;
     /* the first value written sets the event; a key deleted (its watch ignored) never does */
-    if (read(watch->fd, buffer, sizeof buffer) > 0 && !(((struct inotify_event *)buffer)->mask & IN_IGNORED)) {
-        pthread_mutex_lock(&watch->event->lock);
-        watch->event->set = 1;
-        pthread_cond_signal(&watch->event->cond);
-        pthread_mutex_unlock(&watch->event->lock);
-    }
+    if (read(watch->fd, buffer, sizeof buffer) > 0 && !(((struct inotify_event *)buffer)->mask & IN_IGNORED))
+        write(watch->event, &one, sizeof one);
+    close(watch->event);
     close(watch->fd);
     free(watch);
     return NULL;
 }
 
 /* One-shot and always asynchronous: returns at once, and sets the event at the next change of a value. */
-long RegNotifyChangeKeyValue(char *key, int watchSubTree, int notifyFilter, event_t *event, int async)
+long RegNotifyChangeKeyValue(char *key, int watchSubTree, int notifyFilter, void *event, int async)
 {
     pthread_t thread;
     struct watch *watch;
@@ -132,7 +118,7 @@ long RegNotifyChangeKeyValue(char *key, int watchSubTree, int notifyFilter, even
     }
     watch = malloc(sizeof *watch);
     watch->fd = fd;
-    watch->event = event;
+    watch->event = dup((int)(intptr_t)event);
     pthread_create(&thread, NULL, WatchValues, watch);
     pthread_detach(thread);
     return 0;
