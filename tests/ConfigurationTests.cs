@@ -17,6 +17,7 @@ namespace CertLib.Tests
         public void Dispose()
         {
             Registry.LocalMachine.DeleteSubKeyTree(Configuration.DA_REGISTRY_KEY);
+            Registry.CurrentUser.DeleteSubKeyTree("Software\\Microsoft IT\\DACertMgr", false);
         }
 
         [Fact]
