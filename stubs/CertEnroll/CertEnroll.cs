@@ -22,7 +22,7 @@ namespace CERTENROLLLib
 {
     public enum X509CertificateEnrollmentContext
     {
-        ContextUser = 1,
+        ContextUser,
         ContextMachine
     }
 
@@ -188,7 +188,6 @@ namespace CERTENROLLLib
             }
 
             var caParameters = new CspParameters { KeyContainerName = "CertEnroll stand-in CA", Flags = CspProviderFlags.UseMachineKeyStore };
-            var caKey = new RSACryptoServiceProvider(2048, caParameters) { PersistKeyInCsp = true };
             var generator = new X509V3CertificateGenerator();
             generator.SetSerialNumber(new BigInteger(64, new SecureRandom()));
             generator.SetIssuerDN(new X509Name("CN=CertEnroll stand-in CA"));
@@ -202,8 +201,12 @@ namespace CERTENROLLLib
                 oids.Add(new DerObjectIdentifier(usage));
             }
             generator.AddExtension(X509Extensions.ExtendedKeyUsage, false, new ExtendedKeyUsage(oids));
-            var issued = new X509Certificate2(generator.Generate(
-                new Asn1SignatureFactory("SHA256WITHRSA", DotNetUtilities.GetRsaKeyPair(caKey).Private)).GetEncoded());
+            X509Certificate2 issued;
+            using (var caKey = new RSACryptoServiceProvider(2048, caParameters) { PersistKeyInCsp = true })
+            {
+                issued = new X509Certificate2(generator.Generate(
+                    new Asn1SignatureFactory("SHA256WITHRSA", DotNetUtilities.GetRsaKeyPair(caKey).Private)).GetEncoded());
+            }
             KeyStore.Save(issued.Thumbprint, machine, m_request.m_keyPair.Private);
 
             var store = new X509Store(StoreName.My, machine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
