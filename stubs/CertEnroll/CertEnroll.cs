@@ -55,24 +55,21 @@ namespace CERTENROLLLib
     // Mono's X509Store keeps no private keys: each one is kept in a key container named by its certificate's thumbprint.
     internal static class KeyStore
     {
+        public static CspParameters Container(string name, bool machine)
+        {
+            return new CspParameters { KeyContainerName = name, Flags = machine ? CspProviderFlags.UseMachineKeyStore : CspProviderFlags.NoFlags };
+        }
+
         public static RSACryptoServiceProvider Open(string thumbprint, bool machine)
         {
-            var parameters = new CspParameters { KeyContainerName = thumbprint, Flags = CspProviderFlags.UseExistingKey };
-            if (machine)
-            {
-                parameters.Flags |= CspProviderFlags.UseMachineKeyStore;
-            }
+            var parameters = Container(thumbprint, machine);
+            parameters.Flags |= CspProviderFlags.UseExistingKey;
             return new RSACryptoServiceProvider(parameters);
         }
 
         public static void Save(string thumbprint, bool machine, AsymmetricKeyParameter privateKey)
         {
-            var parameters = new CspParameters { KeyContainerName = thumbprint };
-            if (machine)
-            {
-                parameters.Flags = CspProviderFlags.UseMachineKeyStore;
-            }
-            using (var key = new RSACryptoServiceProvider(parameters))
+            using (var key = new RSACryptoServiceProvider(Container(thumbprint, machine)))
             {
                 key.ImportParameters(DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)privateKey));
                 key.PersistKeyInCsp = true;
@@ -187,7 +184,6 @@ namespace CERTENROLLLib
                 }
             }
 
-            var caParameters = new CspParameters { KeyContainerName = "CertEnroll stand-in CA", Flags = CspProviderFlags.UseMachineKeyStore };
             var generator = new X509V3CertificateGenerator();
             generator.SetSerialNumber(new BigInteger(64, new SecureRandom()));
             generator.SetIssuerDN(new X509Name("CN=CertEnroll stand-in CA"));
@@ -202,7 +198,7 @@ namespace CERTENROLLLib
             }
             generator.AddExtension(X509Extensions.ExtendedKeyUsage, false, new ExtendedKeyUsage(oids));
             X509Certificate2 issued;
-            using (var caKey = new RSACryptoServiceProvider(2048, caParameters) { PersistKeyInCsp = true })
+            using (var caKey = new RSACryptoServiceProvider(2048, KeyStore.Container("CertEnroll stand-in CA", true)) { PersistKeyInCsp = true })
             {
                 issued = new X509Certificate2(generator.Generate(
                     new Asn1SignatureFactory("SHA256WITHRSA", DotNetUtilities.GetRsaKeyPair(caKey).Private)).GetEncoded());

@@ -21,12 +21,14 @@ int PowerDeterminePlatformRole(void)
     char path[4096], type[64];
     struct dirent *entry;
     int role = 1;
-    DIR *supplies = opendir(dir ? dir : "/sys/class/power_supply");
-    if (!supplies)
+    DIR *supplies;
+    if (!dir)
+        dir = "/sys/class/power_supply";
+    if (!(supplies = opendir(dir)))
         return role;
     while (role == 1 && (entry = readdir(supplies)) != NULL) {
         FILE *f;
-        snprintf(path, sizeof path, "%s/%s/type", dir ? dir : "/sys/class/power_supply", entry->d_name);
+        snprintf(path, sizeof path, "%s/%s/type", dir, entry->d_name);
         if ((f = fopen(path, "r")) != NULL) {
             if (fgets(type, sizeof type, f) && strncmp(type, "Battery", 7) == 0)
                 role = 2;
