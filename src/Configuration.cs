@@ -273,7 +273,7 @@ namespace CertLib
 
         private static DaBitLockerState CheckVolume(ManagementObject evObj)
         {
-            DaBitLockerState sep = DaBitLockerState.NoBitLocker;
+            DaBitLockerState state = DaBitLockerState.NoBitLocker;
             object[] outputParams = null;
 
             uint ProtectionStatus = (uint) evObj["ProtectionStatus"];
@@ -304,12 +304,12 @@ namespace CertLib
 
             if (PlatformRoleMobile == Configuration.PowerDeterminePlatformRole()) 
             {
-                sep = DaBitLockerState.IsMobilePc;
+                state = DaBitLockerState.IsMobilePc;
             }
 
-            bool fNoBitLockerKeyType = false;
+            bool fFoundTpmKeyType = false;
 
-            for (int i = 0; i < keyIDs.Length && !fNoBitLockerKeyType; i++)
+            for (int i = 0; i < keyIDs.Length && !fFoundTpmKeyType; i++)
             {
                 outputParams[0] = keyIDs[i];
                 if (0 != (uint) evObj.InvokeMethod("GetKeyProtectorType", outputParams))
@@ -322,21 +322,21 @@ namespace CertLib
                 switch (ProtectorType)
                 {
                     case BitLockerKeyProtectorType_Tpm:
-                        if ((sep & DaBitLockerState.IsMobilePc) != 0)
+                        if ((state & DaBitLockerState.IsMobilePc) != 0)
                         {
-                            sep |= DaBitLockerState.MobilePcNoPin;
+                            state |= DaBitLockerState.MobilePcNoPin;
                         }
                         else
                         {
-                            sep |= DaBitLockerState.Compliant;
+                            state |= DaBitLockerState.Compliant;
                         }
-                        fNoBitLockerKeyType = true;
+                        fFoundTpmKeyType = true;
                         break;
 
                     case BitLockerKeyProtectorType_TpmAndPin:
                     case BitLockerKeyProtectorType_TpmAndPinAndStartupKey:
-                        sep |= DaBitLockerState.Compliant;
-                        fNoBitLockerKeyType = true;
+                        state |= DaBitLockerState.Compliant;
+                        fFoundTpmKeyType = true;
                         break;
                 }
             }
@@ -354,29 +354,29 @@ namespace CertLib
 
             if (BitLockerConversionStatus_EncryptionInProgress == (uint) outputParams[0])
             {
-                sep &= (~DaBitLockerState.Compliant);
-                sep |= DaBitLockerState.Encrypting;
+                state &= (~DaBitLockerState.Compliant);
+                state |= DaBitLockerState.Encrypting;
 
             }
             else if (BitLockerConversionStatus_FullyDecrypted == (uint) outputParams[0])
             {
-                sep &= (~DaBitLockerState.Compliant);
-                sep |= DaBitLockerState.NoBitLocker;
+                state &= (~DaBitLockerState.Compliant);
+                state |= DaBitLockerState.NoBitLocker;
             }
             else if (BitLockerConversionStatus_FullyEncrypted != (uint) outputParams[0])
             {
                 // covers encryption paused OR decryption paused OR DEcryption in progress
-                sep &= (~DaBitLockerState.Compliant);
-                sep |= DaBitLockerState.Suspended;
+                state &= (~DaBitLockerState.Compliant);
+                state |= DaBitLockerState.Suspended;
             }
             else if (ProtectionStatus == BitLockerProtectionStatus_Off)
             {
                 // fully encrypted volume with protection turned off
-                sep &= (~DaBitLockerState.Compliant);
-                sep |= DaBitLockerState.Suspended;
+                state &= (~DaBitLockerState.Compliant);
+                state |= DaBitLockerState.Suspended;
             }
 
-            return sep;
+            return state;
         }
             
 
@@ -457,11 +457,11 @@ namespace CertLib
                 return false;
             }
 
-            DaBitLockerState sep;
-            sep = CheckVolume(colItems);
+            DaBitLockerState state;
+            state = CheckVolume(colItems);
 
             // Turn Encryption on
-            if ((uint) DaBitLockerState.Suspended == ((uint) DaBitLockerState.Suspended & (uint) sep))
+            if ((uint) DaBitLockerState.Suspended == ((uint) DaBitLockerState.Suspended & (uint) state))
             {
                 parms = new object[] {0};
                 if (0 != (uint) colItems.InvokeMethod("Encrypt", parms) )
