@@ -403,13 +403,13 @@ namespace CertLib
                 return null;
             }
 
-            foreach (ManagementObject obj1 in resultCollection)
+            foreach (ManagementObject volume in resultCollection)
             {
-                string drvLtr = (string) obj1.GetPropertyValue("DriveLetter");
+                string drvLtr = (string) volume.GetPropertyValue("DriveLetter");
 
                 if (!String.IsNullOrEmpty(drvLtr) && 0 == System.StringComparer.CurrentCultureIgnoreCase.Compare(envSysDrv[0], drvLtr[0]))
                 {
-                    return obj1;
+                    return volume;
                 }
             }
             return null;
@@ -418,9 +418,9 @@ namespace CertLib
         public static DaBitLockerState IsBitLockerCompliant()
         {
             bool isNotInstalled = false;
-            ManagementObject colItems = GetSysVolObj(out isNotInstalled);
+            ManagementObject sysVolObj = GetSysVolObj(out isNotInstalled);
 
-            if ( null == colItems )
+            if ( null == sysVolObj )
             {
                 if (isNotInstalled)
                 {
@@ -431,40 +431,40 @@ namespace CertLib
                     return DaBitLockerState.NoBitLocker;
                 }
             }
-            return CheckVolume(colItems);
+            return CheckVolume(sysVolObj);
         }
 
         public static Boolean UnPauseBitLocker()
         {
             bool isNotInstalled = false;
-            ManagementObject colItems = GetSysVolObj(out isNotInstalled);
+            ManagementObject sysVolObj = GetSysVolObj(out isNotInstalled);
 
-            if (null == colItems)
+            if (null == sysVolObj)
             {
                 return false;
             }
 
             // protectors
             object[] parms = {};
-            if (0 != (uint) colItems.InvokeMethod("EnableKeyProtectors", parms))
+            if (0 != (uint) sysVolObj.InvokeMethod("EnableKeyProtectors", parms))
             {
                 return false;
             }
 
             // Resume conversion
-            if (0 != (uint) colItems.InvokeMethod("ResumeConversion", parms))
+            if (0 != (uint) sysVolObj.InvokeMethod("ResumeConversion", parms))
             {
                 return false;
             }
 
             DaBitLockerState state;
-            state = CheckVolume(colItems);
+            state = CheckVolume(sysVolObj);
 
             // Turn Encryption on
             if ((uint) DaBitLockerState.Suspended == ((uint) DaBitLockerState.Suspended & (uint) state))
             {
                 parms = new object[] {0};
-                if (0 != (uint) colItems.InvokeMethod("Encrypt", parms) )
+                if (0 != (uint) sysVolObj.InvokeMethod("Encrypt", parms) )
                 {
                     return false;
                 }
