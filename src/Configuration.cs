@@ -457,11 +457,10 @@ namespace CertLib
                 return false;
             }
 
-            DaBitLockerState state;
-            state = CheckVolume(sysVolObj);
+            DaBitLockerState state = CheckVolume(sysVolObj);
 
             // Turn Encryption on
-            if ((uint) DaBitLockerState.Suspended == ((uint) DaBitLockerState.Suspended & (uint) state))
+            if (DaBitLockerState.Suspended == (DaBitLockerState.Suspended & state))
             {
                 parms = new object[] {0};
                 if (0 != (uint) sysVolObj.InvokeMethod("Encrypt", parms) )
