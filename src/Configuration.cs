@@ -531,7 +531,7 @@ namespace CertLib
             }
         }
 
-        private unsafe void WatchKey()
+        private void WatchKey()
         {
             while (true)
             {
