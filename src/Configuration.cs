@@ -302,7 +302,7 @@ namespace CertLib
                 return DaBitLockerState.NoBitLocker;
             }
 
-            if (PlatformRoleMobile == Configuration.PowerDeterminePlatformRole()) 
+            if (PlatformRoleMobile == PowerDeterminePlatformRole()) 
             {
                 state = DaBitLockerState.IsMobilePc;
             }
@@ -538,7 +538,7 @@ namespace CertLib
                 IntPtr nativeHandle = CreateEvent(IntPtr.Zero, false, false, null);
                 IntPtr hNewKey;
                 RegOpenKey(new IntPtr(unchecked((int)HKEY_LOCAL_MACHINE)), DA_REGISTRY_KEY, out hNewKey);                
-                RegNotifyChangeKeyValue(hNewKey, true, (int)Configuration.REG_NOTIFY_CHANGE_LAST_SET, nativeHandle, true);
+                RegNotifyChangeKeyValue(hNewKey, true, (int)REG_NOTIFY_CHANGE_LAST_SET, nativeHandle, true);
                 WaitForSingleObject(nativeHandle, INFINITE);
                 ReadPolicy();
                 CloseHandle(nativeHandle);
