@@ -96,7 +96,7 @@ namespace CertLib
         private const uint BitLockerConversionStatus_FullyDecrypted = 0;
 
         private int certificateAgeLimit;
-        private string[] rACertificateEkus;
+        private string[] raCertificateEkus;
 
         private string userCertificateTPMTemplate;
         private string userCertificateTPMTemplateOID;
@@ -191,7 +191,7 @@ namespace CertLib
 
         public string[] RACertificateEkus
         {
-            get { return rACertificateEkus; }
+            get { return raCertificateEkus; }
         }
 
         public bool EnabledForUser
@@ -487,7 +487,7 @@ namespace CertLib
         public void ReadPolicy()
         {
             string[] defaultValue = new string[] { DA_DEFAULT_RA_EKU1, DA_DEFAULT_RA_EKU2 };
-            rACertificateEkus = (string[])key.GetValue(DA_REGISTRY_RA_EKU, defaultValue);
+            raCertificateEkus = (string[])key.GetValue(DA_REGISTRY_RA_EKU, defaultValue);
             userCertificateTPMTemplate = key.GetValue(DA_REGISTRY_USER_TEMPLATE, DA_DEFAULT_USER_TEMPLATE_NAME).ToString();
             machineCertificateTPMTemplate = key.GetValue(DA_REGISTRY_MACHINE_TEMPLATE, DA_DEFAULT_MACHINE_TEMPLATE_NAME).ToString();
             
