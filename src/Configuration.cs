@@ -472,7 +472,7 @@ namespace CertLib
             return true;
         }
 
-        private string GetTemplateEKU(string templateName)
+        private string GetTemplateOID(string templateName)
         {
             var certificateCacheKey = Registry.CurrentUser.OpenSubKey(DA_CERTIFICATE_TEMPLATE_CACHE + templateName);
             if (certificateCacheKey == null)
